@@ -247,7 +247,7 @@ public partial class FirewallView : UserControl, IDisposable
         var protocol = (CmbProtocol.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "TCP";
         bool isAllow = (CmbAction.SelectedItem as ComboBoxItem)?.Content?.ToString() == "允许";
 
-        await Task.Run(() =>
+        var saved = await Task.Run(() =>
         {
             try
             {
@@ -255,6 +255,7 @@ public partial class FirewallView : UserControl, IDisposable
                     _firewall.UpdateRule(_editingRuleName, displayName, port, protocol, isAllow);
                 else
                     _firewall.AddRule(displayName, port, protocol, isAllow);
+                return true;
             }
             catch (Exception ex)
             {
@@ -264,9 +265,12 @@ public partial class FirewallView : UserControl, IDisposable
                 {
                     ShowEditError("操作失败: " + ex.Message);
                 });
+                return false;
             }
         });
 
+        // A failed save leaves the panel open with its error and what the user typed.
+        if (!saved) return;
         EditPanel.Visibility = Visibility.Collapsed;
         RefreshRules();
     }
