@@ -106,9 +106,9 @@ public partial class FirewallView : UserControl, IDisposable
             }
         }
 
-        // The firewall call runs off the UI thread, and afterwards the UI shows the requested
-        // state.
-        await Task.Run(() =>
+        // The firewall call runs off the UI thread. Afterwards the UI shows the requested state,
+        // or, when the call failed, its error and the firewall's actual state.
+        var switched = await Task.Run(() =>
         {
             try
             {
@@ -116,14 +116,19 @@ public partial class FirewallView : UserControl, IDisposable
                     _firewall.EnableFirewall();
                 else
                     _firewall.DisableFirewall();
+                return true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // 忽略错误，仅更新 UI
+                Dispatcher.Invoke(() => MessageBox.Show($"操作失败: {ex.Message}", "错误", MessageBoxButton.OK, MessageBoxImage.Error));
+                return false;
             }
         });
 
-        UpdateFirewallUI(enabled);
+        if (switched)
+            UpdateFirewallUI(enabled);
+        else
+            RefreshFirewallStatus();
     }
 
     private void BtnOpenSettings_Click(object sender, RoutedEventArgs e)
@@ -310,7 +315,7 @@ public partial class FirewallView : UserControl, IDisposable
         if (result != MessageBoxResult.Yes) return;
 
         // Rules are deleted by Name; DisplayName is used only in the prompt.
-        await Task.Run(() => { try { _firewall.DeleteRule(rule.Name); } catch (Exception) { } });
+        await Task.Run(() => { try { _firewall.DeleteRule(rule.Name); } catch (Exception ex) { Dispatcher.Invoke(() => MessageBox.Show($"删除失败: {ex.Message}", "错误", MessageBoxButton.OK, MessageBoxImage.Error)); } });
         RefreshRules();
     }
 
